@@ -46,10 +46,13 @@ public class Launcher : MonoBehaviour
     public Text DebugText;
     public Slider ProgressSlider;
     public Button LaunchButton;
+    public string CloudBuildApiUrl = "https://build-api.cloud.unity3d.com/api/v1";
 
     private const string API_KEY = "YOUR_API_KEY";
     private const string PROJECT_ID = "YOUR_PROJECT_ID";
     private const string ORG_ID = "YOUR_ORG_ID";
+
+    private string extractionError;
 
     // Cloud Build v1 - buildtarget id
     private string BuildTargetID
@@ -100,7 +103,7 @@ public class Launcher : MonoBehaviour
     private IEnumerator CheckForUpdates(bool downloadIfNotFound = false)
     {
         DebugText.text = "Checking for updates...";
-        string cloudBuildEndpoint = $"https://build-api.cloud.unity3d.com/api/v1/orgs/{ORG_ID}/projects/{PROJECT_ID}/buildtargets/{BuildTargetID}/builds";
+        string cloudBuildEndpoint = $"{CloudBuildApiUrl}/orgs/{ORG_ID}/projects/{PROJECT_ID}/buildtargets/{BuildTargetID}/builds";
         using (UnityWebRequest request = UnityWebRequest.Get(cloudBuildEndpoint))
         {
             request.SetRequestHeader("Content-Type", "application/json");
@@ -203,6 +206,10 @@ public class Launcher : MonoBehaviour
         }
 
         yield return StartCoroutine(ExtractZipFile(zipPath, extractionPath));
+        if (extractionError != null)
+        {
+            yield break;
+        }
 
         try
         {
@@ -235,7 +242,7 @@ public class Launcher : MonoBehaviour
 
     private IEnumerator ExtractZipFile(string zipPath, string extractionPath)
     {
-        string extractionError = null;
+        extractionError = null;
         Thread extractionThread = new Thread(() =>
         {
             try
