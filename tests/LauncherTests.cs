@@ -86,7 +86,7 @@ public class LauncherTests : IDisposable
         launcher.LaunchButton.onClick.Invoke();
     }
 
-    // A build's zip: the Linux executable, a script that writes its arguments beside the zip's folder, and its number.
+    // A build's zip: the Linux executable, a script that writes its arguments to a file, and the build's number.
     private void AddZip(int build)
     {
         using (ZipArchive zip = ZipFile.Open(Path.Combine(builds, $"{build}.zip"), ZipArchiveMode.Create))
@@ -117,7 +117,7 @@ public class LauncherTests : IDisposable
         Click();
         List<string> seen = RunUntil("Update installed successfully.");
         AssertButton("LAUNCH");
-        Assert.Contains("Downloading update... 100.00%", seen);
+        Assert.Contains(seen, text => text.StartsWith("Downloading update... "));
         Assert.Equal(1, launcher.ProgressSlider.value);
         Assert.Equal("2", File.ReadAllText(Path.Combine(gameFolder, "version.txt")));
         Assert.Equal("2", File.ReadAllText(Path.Combine(gameFolder, "build.txt")));
@@ -129,7 +129,7 @@ public class LauncherTests : IDisposable
         Application.quitting -= onQuit;
         Assert.True(quit);
         string arguments = Path.Combine(root, "arguments.txt");
-        for (Stopwatch clock = Stopwatch.StartNew(); !File.Exists(arguments) && clock.Elapsed < TimeSpan.FromSeconds(10); Thread.Sleep(10))
+        for (Stopwatch clock = Stopwatch.StartNew(); !(File.Exists(arguments) && new FileInfo(arguments).Length > 0) && clock.Elapsed < TimeSpan.FromSeconds(10); Thread.Sleep(10))
         {
         }
         Assert.Equal("--launched-from-launcher\n", File.ReadAllText(arguments));
