@@ -37,7 +37,7 @@ public class GameObject
         components.Add(component);
         if (component is MonoBehaviour behaviour)
         {
-            Player.Behaviours.Add(behaviour);
+            Player.Unstarted.Add(behaviour);
         }
         return component;
     }
@@ -61,8 +61,6 @@ public class Component
 
 public class MonoBehaviour : Component
 {
-    internal bool Started;
-
     public Coroutine StartCoroutine(IEnumerator routine)
     {
         Coroutine coroutine = new Coroutine { Owner = this, Routine = routine };
@@ -92,7 +90,7 @@ public abstract class AsyncOperation
 // The frame loop of Unity's player: each call runs one frame.
 public static class Player
 {
-    internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
+    internal static readonly List<MonoBehaviour> Unstarted = new List<MonoBehaviour>();
     internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
 
     internal static int FrameCount { get; private set; }
@@ -101,9 +99,10 @@ public static class Player
     {
         FrameCount++;
         List<Coroutine> waiting = Coroutines.ToList();
-        foreach (MonoBehaviour behaviour in Behaviours.Where(behaviour => !behaviour.Started).ToList())
+        List<MonoBehaviour> starting = Unstarted.ToList();
+        Unstarted.Clear();
+        foreach (MonoBehaviour behaviour in starting)
         {
-            behaviour.Started = true;
             behaviour.GetType().GetMethod("Start", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(behaviour, null);
         }
         foreach (Coroutine coroutine in waiting)
