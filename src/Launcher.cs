@@ -404,12 +404,13 @@ public class Launcher : MonoBehaviour
     private void DirectoryCopy(string sourceDirName, string destDirName, bool copySubDirs)
     {
         DirectoryInfo dir = new DirectoryInfo(sourceDirName);
-        DirectoryInfo[] dirs = dir.GetDirectories();
 
         if (!dir.Exists)
         {
             throw new DirectoryNotFoundException($"Source directory does not exist or could not be found: {sourceDirName}");
         }
+
+        DirectoryInfo[] dirs = dir.GetDirectories();
 
         if (!Directory.Exists(destDirName))
         {
