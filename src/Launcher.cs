@@ -168,7 +168,7 @@ public class Launcher : MonoBehaviour
 
         using (UnityWebRequest request = UnityWebRequest.Get(downloadUrl))
         {
-            string zipPath = Path.Combine(Application.temporaryCachePath, $"web3WarriorsUpdate.zip");
+            string zipPath = Path.Combine(Application.temporaryCachePath, "web3WarriorsUpdate.zip");
             request.downloadHandler = new DownloadHandlerFile(zipPath);
             request.timeout = 0;
 
@@ -352,15 +352,15 @@ public class Launcher : MonoBehaviour
         {
             case RuntimePlatform.WindowsPlayer:
             case RuntimePlatform.WindowsEditor:
-                executablePath = Path.Combine(gameFolderPath, $"web3-warriors-windows.exe");
+                executablePath = Path.Combine(gameFolderPath, "web3-warriors-windows.exe");
                 break;
             case RuntimePlatform.OSXEditor:
             case RuntimePlatform.OSXPlayer:
-                executablePath = Path.Combine(gameFolderPath, $"web3-warriors-mac.app", "Contents", "MacOS", "web3-warriors");
+                executablePath = Path.Combine(gameFolderPath, "web3-warriors-mac.app", "Contents", "MacOS", "web3-warriors");
                 break;
             case RuntimePlatform.LinuxEditor:
             case RuntimePlatform.LinuxPlayer:
-                executablePath = Path.Combine(gameFolderPath, $"web3-warriors-linux.x86_64");
+                executablePath = Path.Combine(gameFolderPath, "web3-warriors-linux.x86_64");
                 break;
             default:
                 return null;
