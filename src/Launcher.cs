@@ -339,8 +339,7 @@ public class Launcher : MonoBehaviour
 
     private string GetVersionFolderPath()
     {
-        string gameFolderPath = GetGameFolderPath();
-        return gameFolderPath;
+        return GetGameFolderPath();
     }
 
     private string GetGameExecutablePath()
